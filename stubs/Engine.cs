@@ -20,7 +20,7 @@ namespace UnityEngine {
         public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { }
     }
 
-    public enum HideFlags { None, HideAndDontSave }
+    public enum HideFlags { HideAndDontSave }
 
     public class MonoBehaviour { }
 
@@ -28,11 +28,9 @@ namespace UnityEngine {
 
         internal readonly List<MonoBehaviour> components = new List<MonoBehaviour>();
 
-        public string name;
         public HideFlags hideFlags;
 
         public GameObject(string name) {
-            this.name = name;
             Engine.liveObjects.Add(this);
         }
 

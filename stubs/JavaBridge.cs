@@ -75,11 +75,7 @@ namespace UnityEngine {
 
     public class AndroidJavaProxy {
 
-        public readonly string javaInterface;
-
-        public AndroidJavaProxy(string javaInterface) {
-            this.javaInterface = javaInterface;
-        }
+        public AndroidJavaProxy(string javaInterface) { }
 
         /// <summary>
         /// Java calls an interface method on the proxy by its name.
