@@ -131,7 +131,7 @@ namespace Rewired.Platforms.Android {
 
         public void Dispose() {
             if(_android_view_InputDevice != null) {
-                (_android_view_InputDevice as System.IDisposable).Dispose();
+                _android_view_InputDevice.Dispose();
                 _android_view_InputDevice = null;
             }
         }
@@ -206,7 +206,7 @@ namespace Rewired.Platforms.Android {
             try {
                 // Get all device ids
                 int[] deviceIds = null;
-                using(var jArray = (_android_view_InputDevice as UnityEngine.AndroidJavaObject).CallStatic<UnityEngine.AndroidJavaObject>("getDeviceIds"))
+                using(var jArray = _android_view_InputDevice.CallStatic<UnityEngine.AndroidJavaObject>("getDeviceIds"))
                 {
                     if(jArray != null)
                     {
@@ -219,7 +219,7 @@ namespace Rewired.Platforms.Android {
 
                         try {
                             // Find the device with this device id
-                            using(var inputDevice = (_android_view_InputDevice as UnityEngine.AndroidJavaObject).CallStatic<UnityEngine.AndroidJavaObject>("getDevice", deviceId)) {
+                            using(var inputDevice = _android_view_InputDevice.CallStatic<UnityEngine.AndroidJavaObject>("getDevice", deviceId)) {
                                 if(inputDevice == null) continue;
 
                                 // Get vendor id. Make sure it's Sony's.
