@@ -358,9 +358,7 @@ namespace Rewired.Platforms.Android {
         /// Just add the remaining new devices.
         /// </summary>
         static bool AddRemaining(List<Device> existingDevices, List<Device> newDevices, List<int> unityDS4JoystickArrayIndices, Queue<Device> pool) {
-            // The i--, i++ pair leaves i at 0 on every pass; each pass removes newDevices[0], so
-            // the loop runs until the list is empty or the free indices run out.
-            for(int i = 0; i < newDevices.Count; i--, i++) {
+            for(int i = 0; i < newDevices.Count; i++) {
 
                 if(unityDS4JoystickArrayIndices.Count == 0) {
                     // no more connected DS4s
@@ -379,7 +377,10 @@ namespace Rewired.Platforms.Android {
                 RemoveDevicesWithUnityArrayIndex(newDevice.unityJoystickArrayIndex, existingDevices, pool); // remove any with this array index
                 existingDevices.Add(newDevice);
 
+                // Each pass removes the current device, so i is stepped back to stay on the next
+                // one; the loop runs until the list is empty or the free indices run out.
                 newDevices.RemoveAt(i);
+                i--;
             }
             return true;
         }
